@@ -139,8 +139,7 @@ namespace LuaTester_VSCode_Extension_Server
             {
                 res.Command = args[0];
 
-                // Built with a backslash separator, while NewProject uses a forward slash.
-                res.FilePath = $@"{args[1]}\tests.lua";
+                res.FilePath = $@"{args[1]}/tests.lua";
                 if (!File.Exists(res.FilePath))
                     throw new Exception("Директория не содержит файла тестов " + res.FilePath);
 

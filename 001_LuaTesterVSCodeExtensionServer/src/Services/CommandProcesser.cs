@@ -118,9 +118,7 @@ namespace LuaTester_VSCode_Extension_Server.Services
                     .ToList();
             else //получение только группы/теста
             {
-                // First throws when no group matches, so the null fallback never applies and the
-                // message text is not used.
-                var group = _projectManager.Tests.Where(g => g.GroupName == groupName).First()
+                var group = _projectManager.Tests.Where(g => g.GroupName == groupName).FirstOrDefault()
                     ?? throw new Exception("Не удалось найти группу с именем " + groupName);
 
                 // The whole group runs, inactive cases included.
@@ -132,8 +130,8 @@ namespace LuaTester_VSCode_Extension_Server.Services
                     tests.Add(
                         new TestCaseGroup
                         {
-                            TestCases = group.TestCases.Where(c => c.Name == testName).ToList()
-                                ?? throw new Exception("Не удалось найти тест с именем " + testName),
+                            TestCases = [group.TestCases.Where(c => c.Name == testName).FirstOrDefault()
+                                ?? throw new Exception("Не удалось найти тест с именем " + testName)],
                             GroupName = groupName,
                             IsAnyActive = group.IsAnyActive
                         });
