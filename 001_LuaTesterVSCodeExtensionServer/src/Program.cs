@@ -68,18 +68,24 @@ namespace LuaTester_VSCode_Extension_Server
             }
         }
         /// <summary>
-        /// Loops for the life of the process; each request runs on its own task so a long test run
-        /// does not block reading a later stopTesting.
+        /// Loops until the end of standard input; each request runs on its own task so a long test
+        /// run does not block reading a later stopTesting.
         /// </summary>
         private static void Start(CmdLineArgs args, JsonDataSender sender)
         {
             var cmdPrc = GetCommandProcesser(sender, args.FilePath);
+            var requests = new List<Task>();
 
             while (true)
             {
-                // ReadLine returns null at end of input; the loop then keeps sleeping and polling
-                // instead of exiting.
+                // ReadLine returns null at end of input, when the editor closes the pipe; Start
+                // then ends once the requests already read are answered.
                 var line = Console.In.ReadLine();
+                if (line == null)
+                {
+                    Task.WaitAll(requests);
+                    break;
+                }
 
                 if (string.IsNullOrEmpty(line))
                 {
@@ -97,7 +103,7 @@ namespace LuaTester_VSCode_Extension_Server
                     continue;
                 }
 
-                _ = Task.Run(() =>
+                requests.Add(Task.Run(() =>
                 {
                     try
                     {
@@ -110,7 +116,7 @@ namespace LuaTester_VSCode_Extension_Server
                         if (ex is not TaskCanceledException)
                             SendError(ex.Message, sender);
                     }
-                });
+                }));
             }
         }
         private static void CreateNewProject(CmdLineArgs args)

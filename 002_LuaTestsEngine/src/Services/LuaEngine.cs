@@ -62,6 +62,7 @@ public class LuaEngine : IDisposable
         catch (Exception ex)
         {
             // The inner exception is dropped; only its message survives in the new text.
+            _lua.Dispose();
             throw new ArgumentException("Не удалось загрузить основной скрипт Lua. " + ex.Message);
         }
 
@@ -78,6 +79,7 @@ public class LuaEngine : IDisposable
         {
             // Also wraps the "no SetTestScript" exception thrown just above, so that message gets
             // this prefix too.
+            _lua.Dispose();
             throw new ArgumentException("Не удалось загрузить тестовый скрипт Lua. " + ex.Message);
         }
 
@@ -85,6 +87,7 @@ public class LuaEngine : IDisposable
 
         if (_startTestFunction == null)
         {
+            _lua.Dispose();
             throw new ArgumentException("Основной скрипт луа не содержит функцию StartOneTest");
         }
 

@@ -45,8 +45,8 @@ public class LuaEngineFactory
 
     public void ReloadLuaEngine(LuaEngine engine)
     {
-        // The setter disposes the old provider as well, so it is disposed twice here.
-        engine.ServerProvider?.Dispose();
+        // The setter disposes the old provider; it is released before the new one is requested.
+        engine.ServerProvider = null!;
         engine.ServerProvider = _spFactory.GetServerProvider();
     }
 }

@@ -16,7 +16,15 @@ public static class ModBusHelper
             ReceiveTimeout = 1000,
             SendTimeout = 1000
         };
-        client.Connect(ip, port);
+        try
+        {
+            client.Connect(ip, port);
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
 
         IModbusMaster master = factory.CreateMaster(client);
         return new(master);

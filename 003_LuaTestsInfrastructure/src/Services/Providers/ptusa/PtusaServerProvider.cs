@@ -43,8 +43,7 @@ public class PtusaServerProvider : IServerProvider
     }
 
     /// <summary>
-    /// The engine disposes a provider more than once; only the first call closes and raises
-    /// ProviderDisposed.
+    /// Only the first call closes and raises ProviderDisposed.
     /// </summary>
     public void Dispose()
     {
