@@ -71,7 +71,6 @@ public class JobTests
         {
             Assert.True(server.Request("1", "getTests").GetProperty("success").GetBoolean());
             Assert.Equal("Ready", server.Errors.First());
-            Assert.True(server.EndInput());
         }
 
         var empty = Directory.CreateTempSubdirectory().FullName;

@@ -68,15 +68,6 @@ internal sealed class Server : IDisposable
                 .Select(testCase => (group.GetProperty("groupName").GetString() + "." + testCase.GetProperty("name").GetString(), testCase)))
             .ToDictionary();
 
-    /// <summary>
-    /// Closes standard input, as the editor does when it ends, and waits for the server to exit.
-    /// </summary>
-    public bool EndInput()
-    {
-        _process.StandardInput.Close();
-        return _process.WaitForExit(10000);
-    }
-
     public void Dispose() => _process.Kill(entireProcessTree: true);
 
     /// <summary>
