@@ -1,6 +1,6 @@
 // Replacement for the NModbus package, which no registry here serves: a small ModBus TCP master and
 // slave network (MBAP header; function codes 1, 3, 5 and 16) with only the members that
-// 002_LuaTestsEngine calls.
+// LuaTestsEngine calls.
 using System.Net.Sockets;
 
 namespace NModbus

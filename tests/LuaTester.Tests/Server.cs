@@ -15,7 +15,7 @@ namespace LuaTester.Tests;
 internal sealed class Server : IDisposable
 {
     public static readonly string Bin = AppContext.BaseDirectory;
-    private static readonly string ServerPath = Path.Combine(Bin, "LuaTesterVSCodeExtensionServer");
+    private static readonly string ServerPath = Path.Combine(Bin, "LuaTester_VSCode_Extension_Server");
 
     private readonly Process _process;
     private readonly BlockingCollection<JsonElement> _replies = [];
