@@ -36,12 +36,12 @@ namespace LuaTester_VSCode_Extension_Server
         {
             // Camel-case names and enums as strings shape every message sent to and read from the
             // editor.
-            var _jsonOptions = new JsonSerializerOptions
+            var jsonOptions = new JsonSerializerOptions
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
                 Converters = { new JsonStringEnumConverter() },
             };
-            var sender = new JsonDataSender(_jsonOptions);
+            var sender = new JsonDataSender(jsonOptions);
 
             try
             {
@@ -182,7 +182,7 @@ namespace LuaTester_VSCode_Extension_Server
         /// Reads ServerProviderType from the tests script to choose the project manager and server
         /// factory; any other value throws.
         /// </summary>
-        private static CommandProcesser? GetCommandProcesser(JsonDataSender sender, string filePath)
+        private static CommandProcesser GetCommandProcesser(JsonDataSender sender, string filePath)
         {
             var scriptTemplates = new ServersProvidersProjectInfoTemplates();
 

@@ -56,7 +56,7 @@ namespace LuaTester_VSCode_Extension_Server.Services
 
                             StartSelectedTests(groupName, testName);
                         }
-                        response.Result = "Testing end"; ;
+                        response.Result = "Testing end";
                         break;
                     // Not locked, so it can cancel a run that holds _lockTests.
                     case "stopTesting":

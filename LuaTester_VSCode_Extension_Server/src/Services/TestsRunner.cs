@@ -8,13 +8,13 @@ namespace LuaTester_VSCode_Extension_Server.Services
     public class TestsRunner
     {
         private readonly LuaEngineFactory _luaEngineFactory;   
-        private readonly TestingSessionResult _testingSessionService;
+        private readonly TestingSessionResult _testingSession;
 
         private readonly JsonDataSender _dataSender;
-        public TestsRunner(LuaEngineFactory luaEngineFactory, TestingSessionResult testingSessionService, JsonDataSender dataSender)
+        public TestsRunner(LuaEngineFactory luaEngineFactory, TestingSessionResult testingSession, JsonDataSender dataSender)
         {
             _luaEngineFactory = luaEngineFactory;
-            _testingSessionService = testingSessionService;
+            _testingSession = testingSession;
 
             _dataSender = dataSender;
         }
@@ -30,25 +30,25 @@ namespace LuaTester_VSCode_Extension_Server.Services
             if (!tests.Any())
                 return;
 
-            _testingSessionService.CurrentTestNumber = 1;
+            _testingSession.CurrentTestNumber = 1;
             try
             {
                 // E.g. groups of 3 and 2 cases give TestsCount 5, and CurrentTestNumber runs 1 to
                 // 5.
-                _testingSessionService.TestsCount = tests.SelectMany(g => g.TestCases).Count();
-                using var _luaEngine = _luaEngineFactory.GetEngine();
+                _testingSession.TestsCount = tests.SelectMany(g => g.TestCases).Count();
+                using var luaEngine = _luaEngineFactory.GetEngine();
 
                 foreach (var testGroup in tests)
                 {
                     foreach (var test in testGroup.TestCases)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        _testingSessionService.CurrentTestName = test.GroupName + "." + test.Name;
+                        _testingSession.CurrentTestName = test.GroupName + "." + test.Name;
                         // Progress is sent before each case runs, so the last message shows the
                         // final case, not a finished run.
-                        _dataSender.SendData(new Response { Id = "testingSessionResult", Result = _testingSessionService });
+                        _dataSender.SendData(new Response { Id = "testingSessionResult", Result = _testingSession });
 
-                        _luaEngineFactory.ReloadLuaEngine(_luaEngine);
+                        _luaEngineFactory.ReloadLuaEngine(luaEngine);
 
                         var testCalledName = test.Name;
                         // Cases in NoGroupTests are called by bare name; others as Group.Name.
@@ -57,10 +57,10 @@ namespace LuaTester_VSCode_Extension_Server.Services
                             testCalledName = testGroup.GroupName + "." + test.Name;
                         }
 
-                        var prevRes = _luaEngine.StartTest(testCalledName); 
-                        SetTestResult(test, prevRes);
+                        var result = luaEngine.StartTest(testCalledName); 
+                        SetTestResult(test, result);
 
-                        _testingSessionService.CurrentTestNumber++;
+                        _testingSession.CurrentTestNumber++;
                     }
                 }
             }

@@ -156,12 +156,12 @@ public class LuaEngine : IDisposable
     {
         TestCase result = new() { Name = caseName };
 
-        foreach (KeyValuePair<object, object> key in table)
+        foreach (KeyValuePair<object, object> pair in table)
         {
-            switch (key.Key.ToString())
+            switch (pair.Key.ToString())
             {
                 case "status":
-                    switch (key.Value.ToString())
+                    switch (pair.Value.ToString())
                     {
                         case "SUCCESS":
                             result.State = TestState.Passed;
@@ -179,15 +179,15 @@ public class LuaEngine : IDisposable
                     }
                     break;
                 case "msg":
-                    result.ErrStr = (string)key.Value;
+                    result.ErrStr = (string)pair.Value;
                     break;
                 case "stackTrace":
-                    result.Traceback = (string)key.Value;
+                    result.Traceback = (string)pair.Value;
                     break;
                 case "duration":
                     // Lua gives seconds as a double; stored as milliseconds, e.g. 1.2345 becomes
                     // 1235 (rounded half to even).
-                    result.Duration = Convert.ToInt32((double)key.Value * 1000);
+                    result.Duration = Convert.ToInt32((double)pair.Value * 1000);
                     break;
                 default:
                     continue;

@@ -7,16 +7,16 @@ namespace LuaTestsEngine.Models.ModBus;
 /// </summary>
 public class ModBusServer : IDisposable
 {
-    private readonly IModbusSlaveNetwork _slave;
+    private readonly IModbusSlaveNetwork _slaveNetwork;
     /// <summary>
     /// Reads and writes go to local memory only; no network request is made.
     /// </summary>
     private ISlaveDataStore _ds;
 
-    public ModBusServer(IModbusSlaveNetwork slave, byte slaveID)
+    public ModBusServer(IModbusSlaveNetwork slaveNetwork, byte slaveID)
     {
-        _slave = slave;
-        _ds = _slave.GetSlave(slaveID).DataStore;
+        _slaveNetwork = slaveNetwork;
+        _ds = _slaveNetwork.GetSlave(slaveID).DataStore;
     }
 
     public float GetFloat(ushort address)
@@ -55,17 +55,12 @@ public class ModBusServer : IDisposable
         Buffer.BlockCopy(BitConverter.GetBytes(value), 0, arr, 0, 4);
         _ds.HoldingRegisters.WritePoints(address, arr);
     }
-    public void SetUInt16(ushort address, ushort value)
-    {
-        ushort[] arr = new ushort[1];
-        Buffer.BlockCopy(BitConverter.GetBytes(value), 0, arr, 0, 2);
-        _ds.HoldingRegisters.WritePoints(address, arr);
-    }
+    public void SetUInt16(ushort address, ushort value) => _ds.HoldingRegisters.WritePoints(address, [value]);
     public void SetCoil(ushort address, bool value) => _ds.CoilDiscretes.WritePoints(address, [value]);
 
     public void Dispose()
     {
         // Disposing the network closes the listener, freeing port 502.
-        _slave?.Dispose();
+        _slaveNetwork?.Dispose();
     }
 }
